@@ -24,7 +24,7 @@ namespace Valsalor.Library.Tools
         public CircularReferenceDetector(IEqualityComparer<T> equalityComparer, Func<T, string> valueFormatter = null)
         {
             this.equalityComparer = equalityComparer;
-            this.valueFormatter = valueFormatter;
+            this.valueFormatter = valueFormatter ?? (arg => $"{arg}");
         }
 
         /// <summary>
@@ -34,7 +34,7 @@ namespace Valsalor.Library.Tools
         public CircularReferenceDetector(Func<T, T, bool> equalityCheck, Func<T, string> valueFormatter = null)
             : this(new FuncEqualityComparer(equalityCheck), valueFormatter)
         {
-            this.valueFormatter = valueFormatter;
+            this.valueFormatter = valueFormatter ?? (arg => $"{arg}");
         }
 
         private readonly Func<T, string> valueFormatter;

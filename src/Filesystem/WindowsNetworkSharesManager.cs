@@ -132,7 +132,7 @@ namespace Valsalor.Library.Tools.Filesystem
 		{
 			string result = null;
 			int lpBufferSize = 0;
-			nint lpBuffer = IntPtr.Zero;
+			IntPtr lpBuffer = IntPtr.Zero;
 			try
 			{
 				// The first call passes no real buffer so that it fails with 234 (ERROR_MORE_DATA)
@@ -150,7 +150,7 @@ namespace Valsalor.Library.Tools.Filesystem
 				}
 				// The buffer begins with a UNIVERSAL_NAME_INFO holding one pointer, so the string
 				// text starts one pointer width after the buffer start.
-				result = Marshal.PtrToStringAuto(new nint(lpBuffer.ToInt64() + IntPtr.Size), lpBufferSize);
+				result = Marshal.PtrToStringAuto(new IntPtr(lpBuffer.ToInt64() + IntPtr.Size), (lpBufferSize - IntPtr.Size) / Marshal.SystemDefaultCharSize);
 				// The read may run past the string's end, so it is cut at the first null
 				// character.
 				result = result.Substring(0, result.IndexOf('\0'));
