@@ -29,13 +29,13 @@ namespace Valsalor.Library.Tools
         }
 
         /// <summary>
-        /// Inputs shorter than 4 bytes, null streams and read failures all give Encoding.Default. A
-        /// seekable stream gets its position restored, so callers can read from the start
-        /// afterwards.
+        /// Seekable inputs shorter than 4 bytes, null streams and read failures all give
+        /// Encoding.Default. A seekable stream gets its position restored, so callers can read from
+        /// the start afterwards.
         /// </summary>
         public static Encoding DetectEncoding(Stream stream)
         {
-            if (stream == null || stream.Length < 4)
+            if (stream == null || (stream.CanSeek && stream.Length < 4))
             {
                 return Encoding.Default;
             }
@@ -79,7 +79,7 @@ namespace Valsalor.Library.Tools
             if (bytesArray[0] == 0xfe && bytesArray[1] == 0xff) { return Encoding.BigEndianUnicode; }                                                                     //UTF-16BE
             // The UTF-16LE test above also matches the first two bytes of a UTF-32LE mark, so such
             // input is reported as Encoding.Unicode.
-            if (bytesArray[0] == 0 && bytesArray[1] == 0 && bytesArray[2] == 0xfe && bytesArray[3] == 0xff) { return Encoding.UTF32; }
+            if (bytesArray[0] == 0 && bytesArray[1] == 0 && bytesArray[2] == 0xfe && bytesArray[3] == 0xff) { return new UTF32Encoding(true, true); }
 
             // STEP 2: if no Unicode encoding format found, work through supported encodings with byte patterns, and find match by appearance of 
             //         known characters as per supported encoding. (cannot use raw sequences)

@@ -17,13 +17,13 @@ namespace Valsalor.Library.Tools
     {
         public static void ConvertImage(string imageFileIn, string imageFileOut, ImageFormat desiredImageFormat = null)
         {
-            // The loaded image is not disposed, so the input file can stay locked after this
-            // returns.
-            Image imageIn = Image.FromFile(imageFileIn);
-            // An explicit format wins; otherwise it comes from the output extension, with PNG for
-            // unknown ones.
-            desiredImageFormat = desiredImageFormat ?? GetImageFormatFromExtension(imageFileOut);
-            imageIn.Save(imageFileOut, desiredImageFormat);
+            using (Image imageIn = Image.FromFile(imageFileIn))
+            {
+                // An explicit format wins; otherwise it comes from the output extension, with PNG
+                // for unknown ones.
+                desiredImageFormat = desiredImageFormat ?? GetImageFormatFromExtension(imageFileOut);
+                imageIn.Save(imageFileOut, desiredImageFormat);
+            }
         }
 
         [Obsolete("Use new ResizeImage() method instead.")]
@@ -58,10 +58,10 @@ namespace Valsalor.Library.Tools
                     widthRatio = heightRatio;
                 }
             }
-            else if (widthRatio > 1 && heightRatio > 1 && !allowEnlarging)
+            else if (!allowEnlarging)
             {
-                widthRatio = 1;
-                heightRatio = 1;
+                widthRatio = Math.Min(widthRatio, 1);
+                heightRatio = Math.Min(heightRatio, 1);
             }
             // calculate new width and height
             double newWidth = Math.Round(originalSize.Width * widthRatio);
@@ -78,15 +78,15 @@ namespace Valsalor.Library.Tools
             keepAspectRatio = keepAspectRatio ?? true;
             allowEnlarging = allowEnlarging ?? false;
 
-            Image imageIn = Image.FromFile(imageFileIn);
+            using (Image imageIn = Image.FromFile(imageFileIn))
+            {
+                var finalSize = ResizeSize(imageIn.Size, newSize, keepAspectRatio.Value, allowEnlarging.Value);
 
-            var finalSize = ResizeSize(imageIn.Size, newSize, keepAspectRatio.Value, allowEnlarging.Value);
-           
-            // The bitmap and the source image are not disposed, so the input file can stay locked
-            // after this returns.
-            Bitmap bitmap = new Bitmap(imageIn, finalSize);
-
-            bitmap.Save(imageFileOut, GetImageFormatFromExtension(imageFileOut));
+                using (Bitmap bitmap = new Bitmap(imageIn, finalSize))
+                {
+                    bitmap.Save(imageFileOut, GetImageFormatFromExtension(imageFileOut));
+                }
+            }
         }
 
         public static string SaveClipboardImageToFile(string filePath, bool allowWindowsMetafile = true)
@@ -166,7 +166,7 @@ namespace Valsalor.Library.Tools
             // Retrieves the data associated with the specified data format, by using a Boolean 
             // to specify whether to convert the data to the specified format.
             //Returns the data associated with the specified format, or null.
-            Image bitmap = data.GetData(DataFormats.Bitmap, true) as Image;
+            using Image bitmap = data.GetData(DataFormats.Bitmap, true) as Image;
 
             if (bitmap == null)
             {
@@ -189,11 +189,11 @@ namespace Valsalor.Library.Tools
             string extension = Path.GetExtension(filePath);
 
             // An extension that maps to no known format counts as part of the name. Example:
-            // "shot.xyz" becomes name "shot..xyz" with no extension, because the extension keeps
-            // its dot, and the format is then chosen automatically.
+            // "shot.xyz" becomes name "shot.xyz" with no extension, and the format is then chosen
+            // automatically.
             if (!string.IsNullOrEmpty(extension) && GetImageFormatFromExtension(extension, ImageFormat.MemoryBmp).Guid == ImageFormat.MemoryBmp.Guid)
             {
-                fileName = fileName + "." + extension;
+                fileName = fileName + extension;
                 extension = "";
             }
 
@@ -337,7 +337,7 @@ namespace Valsalor.Library.Tools
         private static string TakeScreenshotToFileImpl(string filePath)
         {
             //https://stackoverflow.com/questions/17622430/taking-screenshot-of-all-monitors-in-c-sharp
-            Bitmap bitmap = new Bitmap(SystemInformation.VirtualScreen.Width,
+            using Bitmap bitmap = new Bitmap(SystemInformation.VirtualScreen.Width,
                                SystemInformation.VirtualScreen.Height,
                                PixelFormat.Format32bppArgb);
             using (Graphics gfxScreenshot = Graphics.FromImage(bitmap))

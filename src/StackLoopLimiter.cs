@@ -39,7 +39,11 @@ namespace Valsalor.Library.Tools
         {
             // Counts the monitoring object across the whole thread stack, no matter which limiter
             // pushed it.
-            return GetCurrentThreadStack().Count(x => x == monitoringObject);
+            Stack<object> stack = GetCurrentThreadStack();
+            lock (stack)
+            {
+                return stack.Count(x => x == monitoringObject);
+            }
         }
 
         public IDisposable Monitor(object monitoringObject, [CallerMemberName] string callerMemberName = null)
@@ -61,6 +65,8 @@ namespace Valsalor.Library.Tools
             private readonly StackLoopLimiter limiter;
 
             private readonly bool pushed;
+
+            private readonly Stack<object> stack;
 
             public StackLoopMonitor(StackLoopLimiter limiter, object monitoringObject, string callerMemberName)
             {
@@ -87,41 +93,52 @@ namespace Valsalor.Library.Tools
                 }
                 else
                 {
-                    stack.Push(monitoringObject);
+                    lock (stack)
+                    {
+                        stack.Push(monitoringObject);
+                    }
                     this.pushed = true;
+                    this.stack = stack;
                 }
             }
 
             public void Dispose()
             {
-                // Pop assumes disposal in reverse order of creation; an out-of-order dispose
-                // removes another monitor's entry.
+                // Pops the stack of the thread that created the monitor, even when disposed on
+                // another thread. Pop assumes disposal in reverse order of creation; an
+                // out-of-order dispose removes another monitor's entry.
                 if (this.pushed)
                 {
-                    limiter.GetCurrentThreadStack().Pop();
+                    lock (this.stack)
+                    {
+                        this.stack.Pop();
+                    }
                 }
             }
         }
 
         public void Reset(object monitoringObject = null, bool forAllThreads = false)
         {
-            // Touching other threads' stacks is done without locks on the Stack objects.
+            // Each stack is locked while it is changed, as its own thread may push or pop meanwhile.
             Stack<object>[] stacks = forAllThreads ? Stacks.Values.ToArray() : new[] { GetCurrentThreadStack() };
             foreach (Stack<object> stack in stacks)
             {
-                if (monitoringObject == null)
+                lock (stack)
                 {
-                    stack.Clear();
-                }
-                else
-                {
-                    // Reversing before the push loop keeps the remaining elements in their
-                    // original stack order.
-                    List<object> elements = stack.Reverse().ToList();
-                    stack.Clear();
-                    foreach (object element in elements.Where(x => x != monitoringObject))
+                    if (monitoringObject == null)
                     {
-                        stack.Push(element);
+                        stack.Clear();
+                    }
+                    else
+                    {
+                        // Reversing before the push loop keeps the remaining elements in their
+                        // original stack order.
+                        List<object> elements = stack.Reverse().ToList();
+                        stack.Clear();
+                        foreach (object element in elements.Where(x => x != monitoringObject))
+                        {
+                            stack.Push(element);
+                        }
                     }
                 }
             }

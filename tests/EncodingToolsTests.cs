@@ -1,4 +1,5 @@
 using System.IO;
+using System.IO.Compression;
 using System.Text;
 using Valsalor.Library.Tools;
 using Xunit;
@@ -29,7 +30,7 @@ namespace Valsalor.Library.Tools.Tests
         [InlineData(new byte[] { 0xef, 0xbb, 0xbf, 0x41 }, 65001)]
         [InlineData(new byte[] { 0xff, 0xfe, 0x41, 0x00 }, 1200)]
         [InlineData(new byte[] { 0xfe, 0xff, 0x00, 0x41 }, 1201)]
-        [InlineData(new byte[] { 0x00, 0x00, 0xfe, 0xff }, 12000)]
+        [InlineData(new byte[] { 0x00, 0x00, 0xfe, 0xff }, 12001)]
         public void ByteOrderMarksDecide(byte[] bytes, int codePage)
         {
             Assert.Equal(codePage, EncodingTools.DetectEncoding(bytes).CodePage);
@@ -45,7 +46,7 @@ namespace Valsalor.Library.Tools.Tests
         }
 
         [Fact]
-        public void SeekableStreamKeepsItsPosition()
+        public void StreamsAreReadAndSeekableOnesKeepTheirPosition()
         {
             using (var stream = new MemoryStream())
             {
@@ -56,6 +57,19 @@ namespace Valsalor.Library.Tools.Tests
                 stream.Position = 0;
                 Assert.Same(Encoding.BigEndianUnicode, EncodingTools.DetectEncoding(stream));
                 Assert.Equal(0, stream.Position);
+            }
+            using (var packed = new MemoryStream())
+            {
+                using (var gzip = new GZipStream(packed, CompressionMode.Compress, true))
+                {
+                    byte[] bytes = Encoding.UTF8.GetBytes("\uFEFF" + German);
+                    gzip.Write(bytes, 0, bytes.Length);
+                }
+                packed.Position = 0;
+                using (var unseekable = new GZipStream(packed, CompressionMode.Decompress))
+                {
+                    Assert.Same(Encoding.UTF8, EncodingTools.DetectEncoding(unseekable));
+                }
             }
         }
     }

@@ -66,7 +66,7 @@ namespace Valsalor.Library.Tools.Tests
             Imaging.ResizeImage(input, output, new Size(400, 400), keepAspectRatio: false, allowEnlarging: true);
             Assert.Equal(new Size(400, 400), Load(output).Size);
             Imaging.ResizeImage(input, output, new Size(50, 400), keepAspectRatio: false);
-            Assert.Equal(new Size(50, 400), Load(output).Size);
+            Assert.Equal(new Size(50, 50), Load(output).Size);
 #pragma warning disable CS0618
             Imaging.ScaleImage(Png(800, 600), output, new Size(200, 300));
 #pragma warning restore CS0618

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using Valsalor.Library.Tools;
 using Xunit;
@@ -90,6 +92,38 @@ namespace Valsalor.Library.Tools.Tests
                 limiter.Reset(monitored, forAllThreads: true);
                 reset.Set();
                 thread.Join();
+            }
+            Assert.Null(error);
+
+            bool stop = false;
+            var busy = new Thread(() =>
+            {
+                try
+                {
+                    while (!Volatile.Read(ref stop))
+                    {
+                        List<IDisposable> monitors = Enumerable.Range(0, 50).Select(x => limiter.Monitor(new object())).ToList();
+                        monitors.Reverse();
+                        monitors.ForEach(x => x.Dispose());
+                    }
+                }
+                catch (Exception ex)
+                {
+                    error = ex;
+                }
+            });
+            busy.Start();
+            try
+            {
+                for (int i = 0; i < 100000; i++)
+                {
+                    limiter.Reset(monitored, forAllThreads: true);
+                }
+            }
+            finally
+            {
+                Volatile.Write(ref stop, true);
+                busy.Join();
             }
             Assert.Null(error);
         }
