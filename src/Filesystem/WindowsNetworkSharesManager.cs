@@ -6,7 +6,6 @@ using System.Net;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Valsalor.Library.Infrastructure.Logging;
-using Valsalor.Library.Tools.Filesystem;
 
 namespace Valsalor.Library.Tools.Filesystem
 {
@@ -75,56 +74,56 @@ namespace Valsalor.Library.Tools.Filesystem
 			// "\\server\share".
 			uncPath = uncPath.TrimEnd(Path.DirectorySeparatorChar);
 			NETRESOURCE lpNetResource = NETRESOURCE.Get(mountpoint, uncPath);
-			// Flag 1 is CONNECT_UPDATE_PROFILE, which restores the drive at next logon; flag 4 is
-			// CONNECT_TEMPORARY, which makes the mapping last only for this session.
-			uint dwFlags = (persistent ? 1u : 4u);
-			string text = null;
+			// CONNECT_UPDATE_PROFILE restores the drive at next logon; CONNECT_TEMPORARY makes the
+			// mapping last only for this session.
+			uint dwFlags = (uint)(persistent ? NetConnectFlags.CONNECT_UPDATE_PROFILE : NetConnectFlags.CONNECT_TEMPORARY);
+			string userName = null;
 			string lpPassword = null;
 			if (credentials != null)
 			{
-				text = (string.IsNullOrEmpty(credentials.Domain) ? credentials.UserName : (credentials.Domain + "\\" + credentials.UserName));
+				userName = string.IsNullOrEmpty(credentials.Domain) ? credentials.UserName : credentials.Domain + "\\" + credentials.UserName;
 				lpPassword = credentials.Password;
 			}
 			// A window handle selects WNetAddConnection3, which ties any prompt to that window.
-			uint num = (ownerUIHandle.HasValue ? WNetAddConnection3(ownerUIHandle.Value, ref lpNetResource, lpPassword, text, dwFlags) : WNetAddConnection2(ref lpNetResource, lpPassword, text, dwFlags));
-			if (num == 0)
+			uint errorCode = ownerUIHandle.HasValue ? WNetAddConnection3(ownerUIHandle.Value, ref lpNetResource, lpPassword, userName, dwFlags) : WNetAddConnection2(ref lpNetResource, lpPassword, userName, dwFlags);
+			if (errorCode == 0)
 			{
 				if (!string.IsNullOrWhiteSpace(shellDisplayName))
 				{
 					SetDriveExplorerDisplayName(mountpoint, shellDisplayName);
 				}
-				log.Trace("Mapped network drive {0} to {1} successfully.", new object[2] { mountpoint, uncPath });
+				log.Trace("Mapped network drive {0} to {1} successfully.", mountpoint, uncPath);
 				return;
 			}
-			Win32Exception ex = new Win32Exception((int)num);
-			log.Debug(ex, "Cannot map network drive {0} to {1}: ErrorCode={2}; {3} (https://docs.microsoft.com/de-de/windows/win32/debug/system-error-codes)", new object[4] { mountpoint, uncPath, num, ex.Message });
+			Win32Exception ex = new Win32Exception((int)errorCode);
+			log.Debug(ex, "Cannot map network drive {0} to {1}: ErrorCode={2}; {3} (https://docs.microsoft.com/de-de/windows/win32/debug/system-error-codes)", mountpoint, uncPath, errorCode, ex.Message);
 			throw ex;
 		}
 
 		public void UnmountShare(string mountpoint, bool force)
 		{
-			uint num = 0u;
+			uint errorCode = 0;
 			// Up to five attempts 250 ms apart, so a busy drive blocks the caller for about 1.25 s
 			// before the last error is thrown.
 			for (var i = 0; i < 5; i++)
 			{
-				num = WNetCancelConnection2(mountpoint, 1u, force);
+				errorCode = WNetCancelConnection2(mountpoint, (uint)NetConnectFlags.CONNECT_UPDATE_PROFILE, force);
 				// Only 2401 (ERROR_OPEN_FILES) is retried; every other code, including success,
 				// ends the loop at once.
-				if (num != 2401)
+				if (errorCode != 2401)
 				{
 					break;
 				}
-				log.Trace("Try #{0}: Failed to unmap drive {1} with code {2} (ERROR_OPEN_FILES).", new object[3] { i, mountpoint, num });
+				log.Trace("Try #{0}: Failed to unmap drive {1} with code {2} (ERROR_OPEN_FILES).", i, mountpoint, errorCode);
 				Thread.Sleep(250);
 			}
-			if (num == 0)
+			if (errorCode == 0)
 			{
-				log.Trace("Mapped network drive {0} removed successfully.", new object[1] { mountpoint });
+				log.Trace("Mapped network drive {0} removed successfully.", mountpoint);
 				return;
 			}
-			Win32Exception ex = new Win32Exception((int)num);
-			log.Debug(ex, "Cannot remove network drive {0}: Code {1}; {2}", new object[3] { mountpoint, num, ex.Message });
+			Win32Exception ex = new Win32Exception((int)errorCode);
+			log.Debug(ex, "Cannot remove network drive {0}: Code {1}; {2}", mountpoint, errorCode, ex.Message);
 			throw ex;
 		}
 
@@ -137,16 +136,16 @@ namespace Valsalor.Library.Tools.Filesystem
 			{
 				// The first call passes no real buffer so that it fails with 234 (ERROR_MORE_DATA)
 				// and sets lpBufferSize; any other result, even success, is treated as an error.
-				int num = WNetGetUniversalName(mountpoint, 1, IntPtr.Size, ref lpBufferSize);
-				if (num != 234)
+				int errorCode = WNetGetUniversalName(mountpoint, 1, IntPtr.Size, ref lpBufferSize);
+				if (errorCode != 234)
 				{
-					throw new Win32Exception(num);
+					throw new Win32Exception(errorCode);
 				}
 				lpBuffer = Marshal.AllocCoTaskMem(lpBufferSize);
-				num = WNetGetUniversalName(mountpoint, 1, lpBuffer, ref lpBufferSize);
-				if (num != 0)
+				errorCode = WNetGetUniversalName(mountpoint, 1, lpBuffer, ref lpBufferSize);
+				if (errorCode != 0)
 				{
-					throw new Win32Exception(num);
+					throw new Win32Exception(errorCode);
 				}
 				// The buffer begins with a UNIVERSAL_NAME_INFO holding one pointer, so the string
 				// text starts one pointer width after the buffer start.
@@ -168,19 +167,19 @@ namespace Valsalor.Library.Tools.Filesystem
 			// throws because of the label.
 			try
 			{
-				dynamic val = Activator.CreateInstance(Type.GetTypeFromProgID("Shell.Application"));
+				dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("Shell.Application"));
 				// Only the first letter is used, so "z", "Z:" and "z:\" all become "Z:".
-				string text = $"{driveLetter.ToUpper().First()}:";
-				dynamic val2 = val.NameSpace(text);
-				dynamic self = val2.Self;
-				self.Name = label;
-				Marshal.ReleaseComObject(self);
-				Marshal.ReleaseComObject(val2);
-				Marshal.ReleaseComObject(val);
+				string drive = $"{driveLetter.ToUpper().First()}:";
+				dynamic folder = shell.NameSpace(drive);
+				dynamic folderItem = folder.Self;
+				folderItem.Name = label;
+				Marshal.ReleaseComObject(folderItem);
+				Marshal.ReleaseComObject(folder);
+				Marshal.ReleaseComObject(shell);
 			}
 			catch (Exception ex)
 			{
-				log.Warn(ex, "Cannot set explorer label for drive {0}: {1}", new object[2] { driveLetter, ex.Message });
+				log.Warn(ex, "Cannot set explorer label for drive {0}: {1}", driveLetter, ex.Message);
 			}
 		}
 	}
