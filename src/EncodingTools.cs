@@ -92,15 +92,15 @@ namespace Valsalor.Library.Tools
             var iso8 = Encoding.GetEncoding("iso-8859-1");
             // Two-byte UTF-8 forms of code points 130 to 249; a hit on an adjacent byte pair
             // counts as UTF-8 evidence.
-            byte[][] chIso8891 = Enumerable.Range(130, 120).Select(x=>(char)x).Select(x=>utf8Enc.GetBytes(new[] {x})).ToArray();
+            byte[][] utf8Latin1Chars = Enumerable.Range(130, 120).Select(x=>(char)x).Select(x=>utf8Enc.GetBytes(new[] {x})).ToArray();
 
-            var cpiso85901 = Encoding.GetEncoding(850);
+            var cp850 = Encoding.GetEncoding(850);
 
             // LATIN-1 : ä, ü, ö, ß, Ä Ö Ü
             var bytesLatin1 = iso8.GetBytes("äöüÄÖÜß");
 
             //CP850 : ä, ü, ö, ß, Ä Ö Ü
-            var bytesCp850 = cpiso85901.GetBytes("äöüÄÖÜß");
+            var bytesCp850 = cp850.GetBytes("äöüÄÖÜß");
 
 
             // Encoding.Default starts at 1 so it wins when no pattern is found. On a tie between
@@ -110,7 +110,7 @@ namespace Valsalor.Library.Tools
             {
                 { utf8Enc, 0 },
                 { iso8, 0 },
-                { cpiso85901, 0 },
+                { cp850, 0 },
                 { Encoding.Default, 1 }
             };
 
@@ -135,7 +135,7 @@ namespace Valsalor.Library.Tools
                     byte c2 = buffer[i + 1];
 
                     //utf8
-                    if (chIso8891.Any(x => x[0] == c1 && x[1] == c2))
+                    if (utf8Latin1Chars.Any(x => x[0] == c1 && x[1] == c2))
                     {
                         detections[utf8Enc]++;
                     }
@@ -149,7 +149,7 @@ namespace Valsalor.Library.Tools
                     //cp850 with better known chars: ä,ü,ö,Ä, Ü, Ö, ß
                     if (bytesCp850.Any(x => x == c1))
                     {
-                        detections[cpiso85901]++;
+                        detections[cp850]++;
                     }
                 }
             }

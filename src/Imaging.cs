@@ -271,8 +271,8 @@ namespace Valsalor.Library.Tools
                 ep.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)(jpegQualityPercentage ?? 90));
 
                 // Throws InvalidOperationException if no installed encoder has the JPEG format id.
-                ImageCodecInfo jgpEncoder = ImageCodecInfo.GetImageEncoders().First(x => x.FormatID == ImageFormat.Jpeg.Guid);
-                image.Save(stream, jgpEncoder, ep);
+                ImageCodecInfo jpegEncoder = ImageCodecInfo.GetImageEncoders().First(x => x.FormatID == ImageFormat.Jpeg.Guid);
+                image.Save(stream, jpegEncoder, ep);
             }
             else
             {
