@@ -27,14 +27,9 @@ namespace Valsalor.Library.Tools
             this.valueFormatter = valueFormatter ?? (arg => $"{arg}");
         }
 
-        /// <summary>
-        /// The formatter is passed on to the chained constructor and assigned again here; the value
-        /// ends up the same either way.
-        /// </summary>
         public CircularReferenceDetector(Func<T, T, bool> equalityCheck, Func<T, string> valueFormatter = null)
             : this(new FuncEqualityComparer(equalityCheck), valueFormatter)
         {
-            this.valueFormatter = valueFormatter ?? (arg => $"{arg}");
         }
 
         private readonly Func<T, string> valueFormatter;
